@@ -13,7 +13,7 @@ public sealed class HostTests : IDisposable
     const int Timeout = 10000;
     const string Connected = "{\"t\":\"host\",\"state\":\"connected\"}";
     const string NoApp = "{\"t\":\"host\",\"state\":\"no-app\"}";
-    const string Token = "to\"k\\en";                 // a quote and a backslash, to check the escaping
+    const string Token = "to\"k\\en";  // a quote and a backslash, to check the escaping
     const string Origin = "chrome-extension://a\"b\\c/";
     const string Auth = "{\"t\":\"auth\",\"role\":\"host\",\"token\":\"to\\\"k\\\\en\",\"origin\":\"chrome-extension://a\\\"b\\\\c/\"}";
     readonly string _dir = Path.Combine(Path.GetTempPath(), "cbh-" + Guid.NewGuid().ToString("N"));
@@ -133,17 +133,17 @@ public sealed class HostTests : IDisposable
     {
         Start();
         Assert.Equal(NoApp, ReadText(Stdout));
-        Thread.Sleep(2500);                            // past one retry without an app
+        Thread.Sleep(2500);  // past one retry without an app
         WriteEndpoint(_pipeName + "\n" + Token + "\n");
-        AppConnected().Dispose();                      // connected, no second no-app; then the app drops the pipe
+        AppConnected().Dispose();  // connected, no second no-app; then the app drops the pipe
         Assert.Equal(NoApp, ReadText(Stdout));
-        AppConnected().Dispose();                      // the app accepts again: new auth line, connected
+        AppConnected().Dispose();  // the app accepts again: new auth line, connected
     }
 
     [Theory]
-    [InlineData("", true, 0)]                          // stdin closed: clean exit
-    [InlineData("01000004", false, 1)]                 // length 64 MiB + 1: refused before its body
-    [InlineData("0a000000616263", true, 1)]            // frame cut short
+    [InlineData("", true, 0)]  // stdin closed: clean exit
+    [InlineData("01000004", false, 1)]  // length 64 MiB + 1: refused before its body
+    [InlineData("0a000000616263", true, 1)]  // frame cut short
     public void ExitCodeOnEndOfInput(string input, bool close, int code)
     {
         Start();
@@ -156,8 +156,8 @@ public sealed class HostTests : IDisposable
     }
 
     [Theory]
-    [InlineData("\n{0}\ntok\n")]                       // first line empty
-    [InlineData("{0}\n")]                              // no token line
+    [InlineData("\n{0}\ntok\n")]  // first line empty
+    [InlineData("{0}\n")]  // no token line
     public void BadEndpointGivesNoAppWithoutConnecting(string endpoint)
     {
         WriteEndpoint(string.Format(endpoint, _pipeName));
