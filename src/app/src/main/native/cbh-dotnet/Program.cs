@@ -99,12 +99,10 @@ internal static class Program
     {
         token = null;
         // endpoint file beside this exe: line 1 pipe name, line 2 token.
-        string dir;
         string[] lines;
         try
         {
-            dir = AppDomain.CurrentDomain.BaseDirectory;
-            lines = File.ReadAllLines(Path.Combine(dir, "endpoint"), Encoding.UTF8);
+            lines = File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "endpoint"), Encoding.UTF8);
         }
         catch { return null; }                          // no endpoint file
         if (lines.Length < 2 || lines[0].Trim().Length == 0) return null;
